@@ -107,7 +107,11 @@ internal sealed class WebSetup : Form {
 }
 
 internal static class ReleaseSpec {
+  // WEBSETUP_URL, WEBSETUP_SIZE and WEBSETUP_SHA256 point the dialog at another host, such as the
+  // stand-in on this machine; SetupArtifact still checks what they give.
   internal static readonly SetupArtifact Artifact = new SetupArtifact(
-    "https://install.example/installers/launcher-0.2.11-0f26a8c740ab.exe",
-    92063240, "0F26A8C740AB6C5AE7DC423D6911E2D35D34CE376F189764C39C962F416BC018");
+    Setting("WEBSETUP_URL", "https://install.example/installers/launcher-0.2.11-0f26a8c740ab.exe"),
+    long.Parse(Setting("WEBSETUP_SIZE", "92063240")),
+    Setting("WEBSETUP_SHA256", "0F26A8C740AB6C5AE7DC423D6911E2D35D34CE376F189764C39C962F416BC018"));
+  private static string Setting(string name, string given) { return Environment.GetEnvironmentVariable(name) ?? given; }
 }
