@@ -3,6 +3,7 @@
  * that thread through Invoke. Needs a display (Xvfb).
  */
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -24,6 +25,8 @@ public sealed class DialogTests {
     internal void Do(Action step) { Form.Invoke(step); }
     internal Button Button(string text) { return Do(() => Form.Controls.OfType<Button>().Single(b => b.Text == text)); }
     internal string Status { get { return Do(() => Form.Controls[1].Text); } }
+    internal Button Start { get { return Do(() => (Button)Form.Controls[3]); } }
+    internal void Close() { Do(() => Button("Close").PerformClick()); Assert.True(Ui.Join(TimeSpan.FromSeconds(30))); }
   }
 
   static void Until(Func<bool> done) {
@@ -38,8 +41,7 @@ public sealed class DialogTests {
     Assert.StartsWith("Downloads and verifies the approved installer", dialog.Status);
     Assert.Equal(0, dialog.Do(() => dialog.Form.Controls.OfType<ProgressBar>().Single().Value));
     Assert.True(dialog.Do(() => dialog.Button("Download and install").Enabled));
-    dialog.Do(() => dialog.Button("Close").PerformClick());
-    Assert.True(dialog.Ui.Join(TimeSpan.FromSeconds(30)));
+    dialog.Close();
   }
 
   [Fact] public void CloseWhenIdleClosesTheDialog() {
@@ -49,5 +51,20 @@ public sealed class DialogTests {
     var again = new Dialog();
     again.Do(() => again.Form.Close());
     Assert.True(again.Ui.Join(TimeSpan.FromSeconds(30)));
+  }
+
+  // Needs ./run.sh's stand-in host and setting; SETUP_EXIT tells the stand-in installer how to end.
+  [Fact] public void DownloadAndInstallReportsHowSetupEnded() {
+    var dialog = new Dialog();
+    foreach (var run in new[] { Tuple.Create("0", "Setup completed."), Tuple.Create("3", "Setup closed without completing.") }) {
+      Environment.SetEnvironmentVariable("SETUP_EXIT", run.Item1);
+      dialog.Do(() => dialog.Start.PerformClick());
+      Until(() => dialog.Status.StartsWith(run.Item2));
+      Assert.Equal("Download again", dialog.Do(() => dialog.Start.Text));
+    }
+    Environment.SetEnvironmentVariable("SETUP_EXIT", null);
+    Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "ElviFen-WebSetup-*")
+      .SelectMany(folder => Directory.GetFiles(folder, "ElviFen-Setup.exe")));
+    dialog.Close();
   }
 }
