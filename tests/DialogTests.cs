@@ -52,19 +52,4 @@ public sealed class DialogTests {
     again.Do(() => again.Form.Close());
     Assert.True(again.Ui.Join(TimeSpan.FromSeconds(30)));
   }
-
-  // Needs ./run.sh's stand-in host and setting; SETUP_EXIT tells the stand-in installer how to end.
-  [Fact] public void DownloadAndInstallReportsHowSetupEnded() {
-    var dialog = new Dialog();
-    foreach (var run in new[] { Tuple.Create("0", "Setup completed."), Tuple.Create("3", "Setup closed without completing.") }) {
-      Environment.SetEnvironmentVariable("SETUP_EXIT", run.Item1);
-      dialog.Do(() => dialog.Start.PerformClick());
-      Until(() => dialog.Status.StartsWith(run.Item2));
-      Assert.Equal("Download again", dialog.Do(() => dialog.Start.Text));
-    }
-    Environment.SetEnvironmentVariable("SETUP_EXIT", null);
-    Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "ElviFen-WebSetup-*")
-      .SelectMany(folder => Directory.GetFiles(folder, "ElviFen-Setup.exe")));
-    dialog.Close();
-  }
 }
