@@ -17,7 +17,7 @@ public sealed class DialogTests {
     internal readonly Thread Ui; internal readonly WebSetup Form;
     internal Dialog() {
       Ui = new Thread(() => typeof(WebSetup).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
-      Ui.SetApartmentState(ApartmentState.STA); Ui.Start();
+      Ui.IsBackground = true; Ui.SetApartmentState(ApartmentState.STA); Ui.Start();
       Until(() => Application.OpenForms.Count > 0 && Application.OpenForms[0].Visible);
       Form = (WebSetup)Application.OpenForms[0];
     }
@@ -51,5 +51,20 @@ public sealed class DialogTests {
     var again = new Dialog();
     again.Do(() => again.Form.Close());
     Assert.True(again.Ui.Join(TimeSpan.FromSeconds(30)));
+  }
+
+  // Needs ./run.sh's stand-in host and setting; SETUP_EXIT tells the stand-in installer how to end.
+  [Fact] public void DownloadAndInstallReportsHowSetupEnded() {
+    var dialog = new Dialog();
+    foreach (var run in new[] { Tuple.Create("0", "Setup completed."), Tuple.Create("3", "Setup closed without completing.") }) {
+      Environment.SetEnvironmentVariable("SETUP_EXIT", run.Item1);
+      dialog.Do(() => dialog.Start.PerformClick());
+      Until(() => dialog.Status.StartsWith(run.Item2));
+      Assert.Equal("Download again", dialog.Do(() => dialog.Start.Text));
+    }
+    Environment.SetEnvironmentVariable("SETUP_EXIT", null);
+    Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "ElviFen-WebSetup-*")
+      .SelectMany(folder => Directory.GetFiles(folder, "ElviFen-Setup.exe")));
+    dialog.Close();
   }
 }
