@@ -7,9 +7,10 @@ cd "$(dirname "$0")"
 dotnet build tests -o out -nologo -v q
 mkdir -p out/www
 mcs -nologo -out:out/www/ElviFen-Setup.exe stubs/Setup.cs
+# A subject of its own keeps Mono from checking this certificate against an earlier checkout's.
 if [ ! -f out/cert.pem ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -keyout out/key.pem -out out/cert.pem -days 365 \
-    -subj /CN=localhost -addext subjectAltName=DNS:localhost 2>/dev/null
+    -subj "/CN=localhost/O=ElviFen stand-in $(date +%s%N)" -addext subjectAltName=DNS:localhost 2>/dev/null
   cert-sync --user out/cert.pem >/dev/null
 fi
 python3 stubs/host.py out/www out/cert.pem out/key.pem & trap "kill $!" EXIT

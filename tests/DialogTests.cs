@@ -1,8 +1,9 @@
 /*
- * Drives the dialog as a user does: Main opens it on a UI thread of its own, and each step runs on
- * that thread through Invoke. Needs a display (Xvfb).
+ * Drives the dialog as a user does: Main opens it on a UI thread, and each step runs on that thread
+ * through Invoke. Needs a display (Xvfb).
  */
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -13,20 +14,28 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public sealed class DialogTests {
+  // Mono's Windows Forms posts every await's continuation to the first UI thread, so all dialogs
+  // run one after another on one UI thread.
+  static readonly BlockingCollection<Action> Runs = new BlockingCollection<Action>();
+  static DialogTests() {
+    var ui = new Thread(() => { foreach (var run in Runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+    ui.SetApartmentState(ApartmentState.STA); ui.Start();
+  }
+
   sealed class Dialog {
-    internal readonly Thread Ui; internal readonly WebSetup Form;
+    internal readonly WebSetup Form; readonly ManualResetEventSlim ended = new ManualResetEventSlim();
     internal Dialog() {
-      Ui = new Thread(() => typeof(WebSetup).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
-      Ui.IsBackground = true; Ui.SetApartmentState(ApartmentState.STA); Ui.Start();
+      Runs.Add(() => { typeof(WebSetup).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); ended.Set(); });
       Until(() => Application.OpenForms.Count > 0 && Application.OpenForms[0].Visible);
       Form = (WebSetup)Application.OpenForms[0];
     }
+    internal bool Ended() { return ended.Wait(TimeSpan.FromSeconds(30)); }
     internal T Do<T>(Func<T> step) { return (T)Form.Invoke(step); }
     internal void Do(Action step) { Form.Invoke(step); }
     internal Button Button(string text) { return Do(() => Form.Controls.OfType<Button>().Single(b => b.Text == text)); }
     internal string Status { get { return Do(() => Form.Controls[1].Text); } }
     internal Button Start { get { return Do(() => (Button)Form.Controls[3]); } }
-    internal void Close() { Do(() => Button("Close").PerformClick()); Assert.True(Ui.Join(TimeSpan.FromSeconds(30))); }
+    internal void Close() { Do(() => Button("Close").PerformClick()); Assert.True(Ended()); }
   }
 
   static void Until(Func<bool> done) {
@@ -47,10 +56,10 @@ public sealed class DialogTests {
   [Fact] public void CloseWhenIdleClosesTheDialog() {
     var dialog = new Dialog();
     dialog.Do(() => dialog.Button("Close").PerformClick());
-    Assert.True(dialog.Ui.Join(TimeSpan.FromSeconds(30)));
+    Assert.True(dialog.Ended());
     var again = new Dialog();
     again.Do(() => again.Form.Close());
-    Assert.True(again.Ui.Join(TimeSpan.FromSeconds(30)));
+    Assert.True(again.Ended());
   }
 
   // Needs ./run.sh's stand-in host and setting; SETUP_EXIT tells the stand-in installer how to end.
@@ -65,6 +74,33 @@ public sealed class DialogTests {
     Environment.SetEnvironmentVariable("SETUP_EXIT", null);
     Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "ElviFen-WebSetup-*")
       .SelectMany(folder => Directory.GetFiles(folder, "ElviFen-Setup.exe")));
+    dialog.Close();
+  }
+
+  // Serves a copy of the stand-in installer with one byte changed, so its digest differs.
+  [Fact] public void ABadDownloadIsRefused() {
+    string served = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "ElviFen-Setup.exe");
+    byte[] bytes = File.ReadAllBytes(served), changed = (byte[])bytes.Clone();
+    changed[changed.Length - 1] ^= 1; File.WriteAllBytes(served, changed);
+    try {
+      var dialog = new Dialog();
+      dialog.Do(() => dialog.Start.PerformClick());
+      Until(() => dialog.Status.StartsWith("Setup could not complete safely."));
+      Assert.Equal("Retry", dialog.Do(() => dialog.Start.Text));
+      dialog.Close();
+    } finally { File.WriteAllBytes(served, bytes); }
+  }
+
+  // Both requests come before the download's first await returns, so they find it busy.
+  [Fact] public void CancelOrCloseDuringADownloadCancelsIt() {
+    var dialog = new Dialog();
+    foreach (Action request in new Action[] { () => dialog.Button("Cancel").PerformClick(), () => dialog.Form.Close() }) {
+      dialog.Do(() => { dialog.Start.PerformClick(); request(); });
+      Until(() => dialog.Do(() => dialog.Start.Enabled));
+      Assert.Equal("Cancelled safely. Click Retry when ready.", dialog.Status);
+      Assert.Equal("Retry", dialog.Do(() => dialog.Start.Text));
+    }
+    Assert.True(dialog.Do(() => dialog.Form.Visible));
     dialog.Close();
   }
 }
