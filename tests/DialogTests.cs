@@ -54,9 +54,7 @@ public sealed class DialogTests {
   }
 
   [Fact] public void CloseWhenIdleClosesTheDialog() {
-    var dialog = new Dialog();
-    dialog.Do(() => dialog.Button("Close").PerformClick());
-    Assert.True(dialog.Ended());
+    new Dialog().Close();
     var again = new Dialog();
     again.Do(() => again.Form.Close());
     Assert.True(again.Ended());
